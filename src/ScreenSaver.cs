@@ -327,6 +327,12 @@ namespace ObraDex
             // Start with title drop phase
             _currentPhase = SimPhase.TitleDrop;
             _titleDrop = new Phases.TitleDropPhase();
+
+            if (DevMode)
+            {
+                DevSetup();
+                TransitionToCombat();
+            }
         }
 
         protected override void Update(GameTime gameTime)

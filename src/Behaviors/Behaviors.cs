@@ -533,3 +533,126 @@ public class RotateTurretFlipTask : IBehavior
 
     public void OnComplete(Player self) { }
 }
+
+// ──────────────────────────────────────────────────────────────────────────────
+// Wait  – sit still for a random number of frames
+// ──────────────────────────────────────────────────────────────────────────────
+
+public class WaitTask : IBehavior
+{
+    private int _remaining;
+
+    public bool IsComplete { get; private set; }
+
+    public WaitTask(int minFrames, int maxFrames)
+    {
+        _remaining = Ran.Current.Next(minFrames, maxFrames);
+    }
+
+    public void Update(Player self, List<Player> allPlayers)
+    {
+        if (IsComplete) return;
+
+        _remaining--;
+        if (_remaining <= 0) IsComplete = true;
+    }
+
+    public void OnComplete(Player self) { }
+}
+
+// ──────────────────────────────────────────────────────────────────────────────
+// FireCannon  – one shell, then reload
+// ──────────────────────────────────────────────────────────────────────────────
+
+public class FireCannonTask : IBehavior
+{
+    private readonly int _reloadFrames;
+    private bool _fired;
+    private int  _reloaded;
+
+    public bool IsComplete { get; private set; }
+
+    // The reload is rolled from the turret's fire rate, so it paces that turret's shots.
+    public FireCannonTask(int fireRateMin, int fireRateMax)
+    {
+        _reloadFrames = Ran.Current.Next(fireRateMin, fireRateMax);
+    }
+
+    public void Update(Player self, List<Player> allPlayers)
+    {
+        if (IsComplete) return;
+
+        if (!_fired)
+        {
+            BehaviorHelpers.SpawnProjectile(self);
+            _fired = true;
+            return;
+        }
+
+        _reloaded++;
+        if (_reloaded >= _reloadFrames) IsComplete = true;
+    }
+
+    public void OnComplete(Player self) { }
+}
+
+// ──────────────────────────────────────────────────────────────────────────────
+// BurstFire  – a few shells a few frames apart, then reload
+// ──────────────────────────────────────────────────────────────────────────────
+
+public class BurstFireTask : IBehavior
+{
+    private const int BurstShots     = 3;
+    private const int BurstGapFrames = 8;
+
+    private readonly int _reloadFrames;
+    private int _shotsFired;
+    private int _gapTimer;
+    private int _reloaded;
+
+    public bool IsComplete { get; private set; }
+
+    public BurstFireTask(int fireRateMin, int fireRateMax)
+    {
+        _reloadFrames = Ran.Current.Next(fireRateMin, fireRateMax);
+    }
+
+    public void Update(Player self, List<Player> allPlayers)
+    {
+        if (IsComplete) return;
+
+        if (_shotsFired < BurstShots)
+        {
+            // The first shell goes on the first tick, each next one BurstGapFrames later.
+            if (_gapTimer > 0) { _gapTimer--; return; }
+            BehaviorHelpers.SpawnProjectile(self);
+            _shotsFired++;
+            _gapTimer = BurstGapFrames;
+            return;
+        }
+
+        _reloaded++;
+        if (_reloaded >= _reloadFrames) IsComplete = true;
+    }
+
+    public void OnComplete(Player self) { }
+}
+
+// ──────────────────────────────────────────────────────────────────────────────
+// KillShot  – one fast, heavy shell
+// ──────────────────────────────────────────────────────────────────────────────
+
+public class KillShotTask : IBehavior
+{
+    public bool IsComplete { get; private set; }
+
+    public void Update(Player self, List<Player> allPlayers)
+    {
+        if (IsComplete) return;
+
+        BehaviorHelpers.SpawnProjectileKillShot(self);
+        IsComplete = true;
+    }
+
+    public void OnComplete(Player self) { }
+}
