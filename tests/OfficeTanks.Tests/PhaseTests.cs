@@ -1,0 +1,84 @@
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
+using ObraDex;
+using ObraDex.Admin;
+using ObraDex.Entities;
+using ObraDex.Phases;
+using Xunit;
+
+namespace OfficeTanks.Tests;
+
+[Collection("Game")]
+public class PhaseTests
+{
+    private readonly GameFixture _fixture;
+
+    public PhaseTests(GameFixture fixture) => _fixture = fixture;
+
+    private static List<Player> Roster(params TeamColor[] teams)
+        => teams.Select((team, i) => new Player($"P{i}", $"char_p{i}", team, 1 + i % 5, 1 + i % 5)).ToList();
+
+    private static int UpdateUntilComplete(Func<bool> isComplete, Action update, int limit)
+    {
+        int frames = 0;
+        while (!isComplete() && frames < limit) { update(); frames++; }
+        Assert.True(isComplete(), $"not complete after {limit} frames");
+        return frames;
+    }
+
+    [Fact]
+    public void TitleDropSlidesInLandsAndFadesOut()
+    {
+        var title = new TitleDropPhase();
+        Assert.InRange(UpdateUntilComplete(() => title.IsComplete, title.Update, 1000), 100, 400);
+    }
+
+    [Theory]
+    [InlineData(SimulationType.ThreeTeamPos1, 3)]
+    [InlineData(SimulationType.FreeForAll, 0)]
+    public void TeamPickPicksEveryPlayerAndMakesTheFirstOfEachTeamCaptain(SimulationType mode, int captains)
+    {
+        var players = mode == SimulationType.FreeForAll
+            ? Roster(TeamColor.green, TeamColor.green, TeamColor.green, TeamColor.green, TeamColor.green)
+            : Roster(TeamColor.green, TeamColor.steelred, TeamColor.steelblue, TeamColor.steelred, TeamColor.green);
+        var characters = players.Select(p => (p.CharacterName, p.CharacterSpriteName)).ToList();
+        var pick = new TeamPickPhase(characters, players, mode, null!, null!);
+
+        UpdateUntilComplete(() => pick.IsComplete, pick.Update, 5 * 180 + 500);
+        Assert.Equal(captains, players.Count(p => p.IsCaptain));
+        Assert.Equal(captains, players.Where(p => p.IsCaptain).Select(p => p.Team).Distinct().Count());
+    }
+
+    [Fact]
+    public void StartingGunFadesEveryTankInThenReadiesThemAtFight()
+    {
+        var players = Roster(TeamColor.green, TeamColor.steelblue, TeamColor.green);
+        players.ForEach(p => p.IsActive = false);
+        var gun = new StartingGunPhase(players);
+
+        UpdateUntilComplete(() => players.All(p => p.SpawnAlpha >= 1f), gun.Update, 1000);
+        Assert.All(players, p => Assert.True(p.IsActive && !p.IsReady));
+        UpdateUntilComplete(() => gun.IsComplete, gun.Update, 1000);
+        Assert.All(players, p => Assert.True(p.IsReady));
+    }
+
+    [Fact]
+    public void VictoryParadeDrivesEveryWinnerAcrossAndOffScreen()
+    {
+        var winners = Roster(TeamColor.steelblue, TeamColor.steelblue);
+        var crowd = new List<(string, string)> { ("Crowd", "char_crowd") };
+        using var background = new Texture2D(_fixture.Game.GraphicsDevice, 1920, 1080);
+        var victory = new VictoryPhase(winners, TeamColor.steelblue, crowd, background, null!, null!);
+        Assert.All(winners, w => Assert.True(w.IsActive && w.Xpos < 0));
+
+        bool stoppedMidway = false;
+        UpdateUntilComplete(() => victory.IsComplete, () =>
+        {
+            float before = winners[0].Xpos;
+            victory.Update();
+            stoppedMidway |= winners[0].Xpos == before && before == Graphics.Current.ScreenWidth * 0.5f;
+        }, 20_000);
+        Assert.True(stoppedMidway);
+        Assert.All(winners, w => Assert.True(!w.IsActive && w.Xpos > Graphics.Current.ScreenWidth));
+    }
+}
