@@ -564,36 +564,9 @@ public class WaitTask : IBehavior
 // FireCannon  – one shell, then reload
 // ──────────────────────────────────────────────────────────────────────────────
 
-public class FireCannonTask : IBehavior
+public class FireCannonTask : BurstFireTask
 {
-    private readonly int _reloadFrames;
-    private bool _fired;
-    private int  _reloaded;
-
-    public bool IsComplete { get; private set; }
-
-    // The reload is rolled from the turret's fire rate, so it paces that turret's shots.
-    public FireCannonTask(int fireRateMin, int fireRateMax)
-    {
-        _reloadFrames = Ran.Current.Next(fireRateMin, fireRateMax);
-    }
-
-    public void Update(Player self, List<Player> allPlayers)
-    {
-        if (IsComplete) return;
-
-        if (!_fired)
-        {
-            BehaviorHelpers.SpawnProjectile(self);
-            _fired = true;
-            return;
-        }
-
-        _reloaded++;
-        if (_reloaded >= _reloadFrames) IsComplete = true;
-    }
-
-    public void OnComplete(Player self) { }
+    public FireCannonTask(int fireRateMin, int fireRateMax) : base(fireRateMin, fireRateMax, 1) { }
 }
 
 // ──────────────────────────────────────────────────────────────────────────────
@@ -605,6 +578,7 @@ public class BurstFireTask : IBehavior
     private const int BurstShots     = 3;
     private const int BurstGapFrames = 8;
 
+    private readonly int _shots;
     private readonly int _reloadFrames;
     private int _shotsFired;
     private int _gapTimer;
@@ -612,8 +586,12 @@ public class BurstFireTask : IBehavior
 
     public bool IsComplete { get; private set; }
 
-    public BurstFireTask(int fireRateMin, int fireRateMax)
+    public BurstFireTask(int fireRateMin, int fireRateMax) : this(fireRateMin, fireRateMax, BurstShots) { }
+
+    // The reload is rolled from the turret's fire rate, so it paces that turret's shots.
+    protected BurstFireTask(int fireRateMin, int fireRateMax, int shots)
     {
+        _shots        = shots;
         _reloadFrames = Ran.Current.Next(fireRateMin, fireRateMax);
     }
 
@@ -621,7 +599,7 @@ public class BurstFireTask : IBehavior
     {
         if (IsComplete) return;
 
-        if (_shotsFired < BurstShots)
+        if (_shotsFired < _shots)
         {
             // The first shell goes on the first tick, each next one BurstGapFrames later.
             if (_gapTimer > 0) { _gapTimer--; return; }
