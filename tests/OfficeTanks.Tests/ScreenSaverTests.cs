@@ -76,7 +76,7 @@ public class ScreenSaverTests
         {
             WorkingDirectory = AppContext.BaseDirectory,
         })!;
-        Thread.Sleep(4000);
+        Thread.Sleep(6000);   // past loading and the first 10 frames, which ignore input
         Assert.False(program.HasExited);
         Process.Start("xdotool", input)!.WaitForExit();
         bool closed = program.WaitForExit(10_000);
