@@ -376,7 +376,7 @@ public class TeamPickPhase
                 // Unpicked portraits are drawn at 60% opacity.
                 Color tint = entry.IsPicked
                     ? Color.White
-                    : new Color(Color.White, 0.6f);
+                    : Color.White * 0.6f;
 
                 g.SpriteB.Draw(
                     tex,

@@ -109,7 +109,7 @@ public class TitleDropPhase
 			g.SpriteB.DrawString(
 				font, "Office",
 				new Vector2(_officeX - offSize.X / 2f, _officeY),
-				new Color(Color.Gold, _officeAlpha));
+				Color.Gold * _officeAlpha);
 		}
 
 		if (_tanksAlpha > 0f)
@@ -118,7 +118,7 @@ public class TitleDropPhase
 			g.SpriteB.DrawString(
 				font, "Tanks",
 				new Vector2(_tanksX - tkSize.X / 2f, _tanksY),
-				new Color(Color.Gold, _tanksAlpha));
+				Color.Gold * _tanksAlpha);
 		}
 
 		g.SpriteB.End();

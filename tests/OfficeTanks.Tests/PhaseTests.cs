@@ -30,7 +30,22 @@ public class PhaseTests
     public void TitleDropSlidesInLandsAndFadesOut()
     {
         var title = new TitleDropPhase();
-        Assert.InRange(UpdateUntilComplete(() => title.IsComplete, title.Update, 1000), 100, 400);
+        var device = _fixture.Game.GraphicsDevice;
+        using var target = new RenderTarget2D(device, Graphics.Current.ScreenWidth, Graphics.Current.ScreenHeight);
+        var pixels = new Color[target.Width * target.Height];
+        var brightestRed = new List<int>();
+        Assert.InRange(UpdateUntilComplete(() => title.IsComplete, () =>
+        {
+            title.Update();
+            device.SetRenderTarget(target);
+            device.Clear(Color.Black);
+            title.Draw();
+            device.SetRenderTarget(null);
+            target.GetData(pixels);
+            brightestRed.Add(pixels.Max(p => p.R));
+        }, 1000), 100, 400);
+        // While fading, the gold words dim on black instead of staying full gold until they vanish.
+        Assert.Contains(brightestRed, red => red is > 60 and < 200);
     }
 
     [Theory]
