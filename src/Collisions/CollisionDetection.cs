@@ -18,9 +18,9 @@ namespace ObraDex.Collisions
             // Returns true at the first overlapping pair, and false if either list is empty.
             foreach (var bodyA in bodiesA)
             {
-                // A bodyA type matched by no case, such as CollisionGroup or a null entry, falls
-                // to default and throws. A bodyB of any other type, or null, is skipped without a
-                // check.
+                // A CollisionGroup on either side is checked through its members. A bodyA type
+                // matched by no case, such as a triangle or a null entry, falls to default and
+                // throws. A bodyB of any other type, or null, is skipped without a check.
                 switch (bodyA)
                 {
                     case RectangleCollision bodyARect:
@@ -45,6 +45,10 @@ namespace ObraDex.Collisions
                                 // order.
                                 case PolygonCollision bodyBPoly:
                                     if (bodyBPoly.IsCollision(bodyARect))
+                                        return true;
+                                    break;
+                                case CollisionGroup bodyBGroup:
+                                    if (Check(bodyA, bodyBGroup.Collisions))
                                         return true;
                                     break;
                             }
@@ -73,6 +77,10 @@ namespace ObraDex.Collisions
                                     if (bodyBPoly.IsCollision(bodyACircle))
                                         return true;
                                     break;
+                                case CollisionGroup bodyBGroup:
+                                    if (Check(bodyA, bodyBGroup.Collisions))
+                                        return true;
+                                    break;
                             }
                         }
                         break;
@@ -93,8 +101,16 @@ namespace ObraDex.Collisions
                                     if (bodyADiamond.IsCollision(bodyBDiamond))
                                         return true;
                                     break;
+                                case TriangleCollision bodyBTriangle:
+                                    if (bodyADiamond.IsCollision(bodyBTriangle))
+                                        return true;
+                                    break;
                                 case PolygonCollision bodyBPoly:
                                     if (bodyBPoly.IsCollision(bodyADiamond))
+                                        return true;
+                                    break;
+                                case CollisionGroup bodyBGroup:
+                                    if (Check(bodyA, bodyBGroup.Collisions))
                                         return true;
                                     break;
                             }
@@ -121,8 +137,16 @@ namespace ObraDex.Collisions
                                     if (bodyAPoly.IsCollision(bodyBPoly))
                                         return true;
                                     break;
+                                case CollisionGroup bodyBGroup:
+                                    if (Check(bodyA, bodyBGroup.Collisions))
+                                        return true;
+                                    break;
                             }
                         }
+                        break;
+                    case CollisionGroup bodyAGroup:
+                        if (Check(bodyAGroup.Collisions, bodiesB))
+                            return true;
                         break;
                     default:
                         // This message is shown for every unmatched bodyA type, not only

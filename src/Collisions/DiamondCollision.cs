@@ -129,13 +129,15 @@ namespace ObraDex.Collisions
         // 5. Diamond vs Triangle
         public bool IsCollision(TriangleCollision triangle)
         {
-            // Only the four vertices and the centre are tested against the triangle; the
-            // triangle's own points and edges are not checked here.
+            // The four vertices and the centre are tested against the triangle, then the
+            // triangle's centroid against this diamond; the triangle's edges are not checked here.
             if (triangle.IsCollision(CenterX, TopY)) return true;
             if (triangle.IsCollision(CenterX, BottomY)) return true;
             if (triangle.IsCollision(LeftX, CenterY)) return true;
             if (triangle.IsCollision(RightX, CenterY)) return true;
             if (triangle.IsCollision(CenterX, CenterY)) return true;
+            var centroid = triangle.GetCentroid();
+            if (IsCollision((int)centroid.X, (int)centroid.Y)) return true;
             return false;
         }
 

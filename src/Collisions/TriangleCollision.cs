@@ -119,11 +119,9 @@ public class TriangleCollision : ICollision
     /// <returns></returns>
     public bool IsCollision(int x, int y)
     {
-        // The vertices are checked as offsets added to the truncated centroid, not to
-        // CenterX/CenterY.
-        Vector2 centroid = GetCentroid();
-        var cx = (int)centroid.X;
-        var cy = (int)centroid.Y;
+        // The vertices are checked as offsets added to the origin at CenterX/CenterY.
+        var cx = CenterX;
+        var cy = CenterY;
 
         var ax = cx + (int)A.X;
         var ay = cy + (int)A.Y;
@@ -149,18 +147,9 @@ public class TriangleCollision : ICollision
     /// <param name="y">Y-coordinate position for new origin.</param>
     public void UpdatePosition(int x, int y)
     {
-        // This is the delta from the old centre. CenterX/CenterY are updated and A, B and C are
-        // all shifted by it, A included.
-        var deltaX = x - CenterX;
-        var deltaY = y - CenterY;
-        var delta = new Vector2(deltaX, deltaY);
-
+        // Only the origin moves; A, B and C are offsets from it, so the triangle follows.
         CenterX = x;
         CenterY = y;
-
-        A += delta;
-        B += delta;
-        C += delta;
     }
 
     /// <summary>
@@ -180,11 +169,7 @@ public class TriangleCollision : ICollision
         var radC_x = (int)(Length * Math.Cos(directionAngleRad - spreadRad));
         var radC_y = (int)(Length * Math.Sin(directionAngleRad - spreadRad));
 
-        // These assignments are replaced at once by the new list below, which also resets A to
-        // zero and drops any earlier position shift or Rotate180 offset.
-        B = new Vector2(radB_x, radB_y);
-        C = new Vector2(radC_x, radC_y);
-
+        // The new list resets A to zero and drops any earlier Rotate180 offset.
         var points = new List<Vector2>
         {
             Vector2.Zero,
@@ -201,9 +186,9 @@ public class TriangleCollision : ICollision
 
         if (B != Vector2.Zero || C != Vector2.Zero)
         {
-            // The average of B and C gives the current facing. The triangle is rebuilt along it
-            // with the new Length.
-            Vector2 newDirection = (B + C) / 2;
+            // D minus A gives the current facing, also after a Rotate180. The triangle is rebuilt
+            // along it with the new Length.
+            Vector2 newDirection = D - A;
             // If B and C cancel out, for example with a 360 degree spread, there is no direction
             // to keep, so only Length changes.
             if (newDirection != Vector2.Zero)
@@ -229,11 +214,9 @@ public class TriangleCollision : ICollision
             throw new InvalidOperationException("Malformed Triangle!");
         }
 
-        // this is SUPER confusing. Collisions checks work, but we are checking for the player IS INSIDE
-        // the collision polygon. The way my mind would think, is inverting the trig because we need
-        // the target to be in the "same direction" the triangle is facing, vs inverting, which makes it the opposite.
-        float centroidX = ((CenterX - A.X) + (CenterX - B.X) + (CenterX - C.X)) / 3;
-        float centroidY = ((CenterY - A.Y) + (CenterY - B.Y) + (CenterY - C.Y)) / 3;
+        // Each vertex sits at the origin plus its offset.
+        float centroidX = ((CenterX + A.X) + (CenterX + B.X) + (CenterX + C.X)) / 3;
+        float centroidY = ((CenterY + A.Y) + (CenterY + B.Y) + (CenterY + C.Y)) / 3;
 
         return new Vector2(centroidX, centroidY);
     }

@@ -13,13 +13,14 @@ public class CollisionTests
         "rect" => new RectangleCollision(cx - 20, 80, 40, 40),
         "circle" => new CircleCollision(cx, 100, 20f),
         "diamond" => new DiamondCollision(cx, 100, 20, 20),
+        "group" => new CollisionGroup(new[] { Shape("circle", cx), Shape("rect", cx + 1000) }),
         _ => new PolygonCollision(new List<Vector2>
             { new(cx - 20, 80), new(cx + 20, 80), new(cx + 20, 120), new(cx - 20, 120) }),
     };
 
     public static TheoryData<string, string> Pairs()
     {
-        var kinds = new[] { "rect", "circle", "diamond", "polygon" };
+        var kinds = new[] { "rect", "circle", "diamond", "polygon", "group" };
         var data = new TheoryData<string, string>();
         foreach (var a in kinds)
             foreach (var b in kinds)
@@ -63,10 +64,34 @@ public class CollisionTests
         Assert.True(CollisionDetection.Check(new List<ICollision> { group }, 1102, 2));
         Assert.Equal(1000, ((RectangleCollision)group.Collisions[0]).LeftX);
 
+        // Apex at the origin, far edge about 86 ahead.
         var triangle = new TriangleCollision(0, 0, new Vector2(1, 0), 100, 60);
-        Assert.True(CollisionDetection.Check(triangle, -50, 0));
-        Assert.False(CollisionDetection.Check(triangle, 50, 0));
+        Assert.True(CollisionDetection.Check(triangle, 5, 0) && CollisionDetection.Check(triangle, 80, 0));
+        Assert.False(CollisionDetection.Check(triangle, -5, 0) || CollisionDetection.Check(triangle, 95, 0));
         Assert.Throws<NotImplementedException>(() => CollisionDetection.Check(triangle, new CircleCollision(0, 0, 1f)));
+    }
+
+    [Fact]
+    public void TrianglesKeepTheirPlaceWhenTurnedMovedOrLengthenedAndHitADiamondAroundThem()
+    {
+        var triangle = new TriangleCollision(0, 0, new Vector2(1, 0), 100, 60);
+        var centroid = triangle.GetCentroid();
+        triangle.Rotate180();
+        Assert.Equal(centroid, triangle.GetCentroid());
+        Assert.True(triangle.IsCollision(100, 0));
+        Assert.False(triangle.IsCollision(10, 0));
+
+        triangle.UpdateLength(100);
+        Assert.True(triangle.IsCollision(-80, 0));
+
+        centroid = triangle.GetCentroid();
+        triangle.UpdatePosition(200, 0);
+        Assert.Equal(centroid + new Vector2(200, 0), triangle.GetCentroid());
+        Assert.True(triangle.IsCollision(120, 0));
+        Assert.False(triangle.IsCollision(-80, 0));
+
+        var small = new TriangleCollision(10, 10, new Vector2(1, 0), 20, 60);
+        Assert.True(CollisionDetection.Check(new DiamondCollision(0, 0, 100, 100), small));
     }
 
     [Fact]
