@@ -159,12 +159,12 @@ public class StartingGunPhase
         if (progress < 0.5f)
         {
             float t = progress / 0.5f;
-            fightColor = new Color(1f, t, 0f, _fightAlpha);  // red → yellow
+            fightColor = new Color(1f, t, 0f) * _fightAlpha;  // red → yellow
         }
         else
         {
             float t = (progress - 0.5f) / 0.5f;
-            fightColor = new Color(1f, 1f, t, _fightAlpha);  // yellow → white
+            fightColor = new Color(1f, 1f, t) * _fightAlpha;  // yellow → white
         }
         var fightPos  = new Vector2(
             g.ScreenMidX - size.X / 2f + _wiggleOffset.X,

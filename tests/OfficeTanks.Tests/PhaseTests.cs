@@ -26,24 +26,30 @@ public class PhaseTests
         return frames;
     }
 
+    /// <summary>Draws every frame on black and records the brightest red on screen.</summary>
+    private int UpdateAndDrawUntilComplete(Func<bool> isComplete, Action update, Action draw, List<int> brightestRed)
+    {
+        var device = _fixture.Game.GraphicsDevice;
+        using var target = new RenderTarget2D(device, Graphics.Current.ScreenWidth, Graphics.Current.ScreenHeight);
+        var pixels = new Color[target.Width * target.Height];
+        return UpdateUntilComplete(isComplete, () =>
+        {
+            update();
+            device.SetRenderTarget(target);
+            device.Clear(Color.Black);
+            draw();
+            device.SetRenderTarget(null);
+            target.GetData(pixels);
+            brightestRed.Add(pixels.Max(p => p.R));
+        }, 1000);
+    }
+
     [Fact]
     public void TitleDropSlidesInLandsAndFadesOut()
     {
         var title = new TitleDropPhase();
-        var device = _fixture.Game.GraphicsDevice;
-        using var target = new RenderTarget2D(device, Graphics.Current.ScreenWidth, Graphics.Current.ScreenHeight);
-        var pixels = new Color[target.Width * target.Height];
         var brightestRed = new List<int>();
-        Assert.InRange(UpdateUntilComplete(() => title.IsComplete, () =>
-        {
-            title.Update();
-            device.SetRenderTarget(target);
-            device.Clear(Color.Black);
-            title.Draw();
-            device.SetRenderTarget(null);
-            target.GetData(pixels);
-            brightestRed.Add(pixels.Max(p => p.R));
-        }, 1000), 100, 400);
+        Assert.InRange(UpdateAndDrawUntilComplete(() => title.IsComplete, title.Update, title.Draw, brightestRed), 100, 400);
         // While fading, the gold words dim on black instead of staying full gold until they vanish.
         Assert.Contains(brightestRed, red => red is > 60 and < 200);
     }
@@ -73,8 +79,11 @@ public class PhaseTests
 
         UpdateUntilComplete(() => players.All(p => p.SpawnAlpha >= 1f), gun.Update, 1000);
         Assert.All(players, p => Assert.True(p.IsActive && !p.IsReady));
-        UpdateUntilComplete(() => gun.IsComplete, gun.Update, 1000);
+        var brightestRed = new List<int>();
+        UpdateAndDrawUntilComplete(() => gun.IsComplete, gun.Update, gun.Draw, brightestRed);
         Assert.All(players, p => Assert.True(p.IsReady));
+        // "Fight!" dims on black as it fades out instead of staying at full brightness.
+        Assert.Contains(brightestRed, red => red is > 0 and < 200);
     }
 
     [Fact]
