@@ -164,38 +164,38 @@ namespace ObraDex.Collisions
         /// <summary>
         /// Returns the closest point on the diamond perimeter to the given point.
         /// </summary>
-        private Microsoft.Xna.Framework.Vector2 GetClosestPointOnEdge(int px, int py)
+        private Vector2 GetClosestPointOnEdge(int px, int py)
         {
             // Vertices go clockwise on screen: top, right, bottom, left.
-            var vTop = new Microsoft.Xna.Framework.Vector2(CenterX, TopY);
-            var vRight = new Microsoft.Xna.Framework.Vector2(RightX, CenterY);
-            var vBottom = new Microsoft.Xna.Framework.Vector2(CenterX, BottomY);
-            var vLeft = new Microsoft.Xna.Framework.Vector2(LeftX, CenterY);
-            var p = new Microsoft.Xna.Framework.Vector2(px, py);
+            var vTop = new Vector2(CenterX, TopY);
+            var vRight = new Vector2(RightX, CenterY);
+            var vBottom = new Vector2(CenterX, BottomY);
+            var vLeft = new Vector2(LeftX, CenterY);
+            var p = new Vector2(px, py);
 
             var closest = ClosestPointOnLineSegment(p, vTop, vRight);
-            float bestDist = Microsoft.Xna.Framework.Vector2.DistanceSquared(p, closest);
+            float bestDist = Vector2.DistanceSquared(p, closest);
 
             var candidate = ClosestPointOnLineSegment(p, vRight, vBottom);
-            float dist = Microsoft.Xna.Framework.Vector2.DistanceSquared(p, candidate);
+            float dist = Vector2.DistanceSquared(p, candidate);
             // Strict less-than keeps the earlier edge on ties, such as at a shared vertex.
             if (dist < bestDist) { closest = candidate; bestDist = dist; }
 
             candidate = ClosestPointOnLineSegment(p, vBottom, vLeft);
-            dist = Microsoft.Xna.Framework.Vector2.DistanceSquared(p, candidate);
+            dist = Vector2.DistanceSquared(p, candidate);
             if (dist < bestDist) { closest = candidate; bestDist = dist; }
 
             candidate = ClosestPointOnLineSegment(p, vLeft, vTop);
-            dist = Microsoft.Xna.Framework.Vector2.DistanceSquared(p, candidate);
+            dist = Vector2.DistanceSquared(p, candidate);
             if (dist < bestDist) { closest = candidate; }
 
             return closest;
         }
 
-        private static Microsoft.Xna.Framework.Vector2 ClosestPointOnLineSegment(
-            Microsoft.Xna.Framework.Vector2 point,
-            Microsoft.Xna.Framework.Vector2 lineStart,
-            Microsoft.Xna.Framework.Vector2 lineEnd)
+        private static Vector2 ClosestPointOnLineSegment(
+            Vector2 point,
+            Vector2 lineStart,
+            Vector2 lineEnd)
         {
             var line = lineEnd - lineStart;
             float lenSq = line.LengthSquared();
@@ -204,7 +204,7 @@ namespace ObraDex.Collisions
             if (lenSq == 0f) return lineStart;
             // t is clamped to [0,1] so the result stays on the segment. Example: segment
             // (0,0)-(4,0), point (6,3) gives t=1.5, clamped to 1, so the result is (4,0).
-            float t = Math.Max(0f, Math.Min(1f, Microsoft.Xna.Framework.Vector2.Dot(point - lineStart, line) / lenSq));
+            float t = Math.Max(0f, Math.Min(1f, Vector2.Dot(point - lineStart, line) / lenSq));
             return lineStart + t * line;
         }
 
@@ -213,15 +213,15 @@ namespace ObraDex.Collisions
         /// </summary>
         private bool CheckEdgeIntersections(DiamondCollision other)
         {
-            var vTopA = new Microsoft.Xna.Framework.Vector2(CenterX, TopY);
-            var vRightA = new Microsoft.Xna.Framework.Vector2(RightX, CenterY);
-            var vBottomA = new Microsoft.Xna.Framework.Vector2(CenterX, BottomY);
-            var vLeftA = new Microsoft.Xna.Framework.Vector2(LeftX, CenterY);
+            var vTopA = new Vector2(CenterX, TopY);
+            var vRightA = new Vector2(RightX, CenterY);
+            var vBottomA = new Vector2(CenterX, BottomY);
+            var vLeftA = new Vector2(LeftX, CenterY);
 
-            var vTopB = new Microsoft.Xna.Framework.Vector2(other.CenterX, other.TopY);
-            var vRightB = new Microsoft.Xna.Framework.Vector2(other.RightX, other.CenterY);
-            var vBottomB = new Microsoft.Xna.Framework.Vector2(other.CenterX, other.BottomY);
-            var vLeftB = new Microsoft.Xna.Framework.Vector2(other.LeftX, other.CenterY);
+            var vTopB = new Vector2(other.CenterX, other.TopY);
+            var vRightB = new Vector2(other.RightX, other.CenterY);
+            var vBottomB = new Vector2(other.CenterX, other.BottomY);
+            var vLeftB = new Vector2(other.LeftX, other.CenterY);
 
             // Each edge is a two-element array [start, end]; all 16 edge pairs are tested.
             var edgesA = new[] { new[] { vTopA, vRightA }, new[] { vRightA, vBottomA }, new[] { vBottomA, vLeftA }, new[] { vLeftA, vTopA } };
@@ -243,15 +243,15 @@ namespace ObraDex.Collisions
         /// </summary>
         private bool CheckDiamondRectEdgeIntersections(RectangleCollision rect)
         {
-            var dTop = new Microsoft.Xna.Framework.Vector2(CenterX, TopY);
-            var dRight = new Microsoft.Xna.Framework.Vector2(RightX, CenterY);
-            var dBottom = new Microsoft.Xna.Framework.Vector2(CenterX, BottomY);
-            var dLeft = new Microsoft.Xna.Framework.Vector2(LeftX, CenterY);
+            var dTop = new Vector2(CenterX, TopY);
+            var dRight = new Vector2(RightX, CenterY);
+            var dBottom = new Vector2(CenterX, BottomY);
+            var dLeft = new Vector2(LeftX, CenterY);
 
-            var rTL = new Microsoft.Xna.Framework.Vector2(rect.LeftX, rect.TopY);
-            var rTR = new Microsoft.Xna.Framework.Vector2(rect.RightX, rect.TopY);
-            var rBL = new Microsoft.Xna.Framework.Vector2(rect.LeftX, rect.BottomY);
-            var rBR = new Microsoft.Xna.Framework.Vector2(rect.RightX, rect.BottomY);
+            var rTL = new Vector2(rect.LeftX, rect.TopY);
+            var rTR = new Vector2(rect.RightX, rect.TopY);
+            var rBL = new Vector2(rect.LeftX, rect.BottomY);
+            var rBR = new Vector2(rect.RightX, rect.BottomY);
 
             var dEdges = new[] { new[] { dTop, dRight }, new[] { dRight, dBottom }, new[] { dBottom, dLeft }, new[] { dLeft, dTop } };
             // Rectangle edges run around the perimeter in order so that each side is covered once.
@@ -269,8 +269,8 @@ namespace ObraDex.Collisions
         }
 
         private static bool LineSegmentsIntersect(
-            Microsoft.Xna.Framework.Vector2 a1, Microsoft.Xna.Framework.Vector2 a2,
-            Microsoft.Xna.Framework.Vector2 b1, Microsoft.Xna.Framework.Vector2 b2)
+            Vector2 a1, Vector2 a2,
+            Vector2 b1, Vector2 b2)
         {
             // d1 and d2 give the side of line b that a1 and a2 lie on; d3 and d4 do the same for
             // b1 and b2 against line a.
@@ -296,12 +296,12 @@ namespace ObraDex.Collisions
             return false;
         }
 
-        private static float CrossProduct(Microsoft.Xna.Framework.Vector2 a, Microsoft.Xna.Framework.Vector2 b)
+        private static float CrossProduct(Vector2 a, Vector2 b)
         {
             return a.X * b.Y - a.Y * b.X;
         }
 
-        private static bool IsOnSegment(Microsoft.Xna.Framework.Vector2 segStart, Microsoft.Xna.Framework.Vector2 segEnd, Microsoft.Xna.Framework.Vector2 point)
+        private static bool IsOnSegment(Vector2 segStart, Vector2 segEnd, Vector2 point)
         {
             return Math.Min(segStart.X, segEnd.X) <= point.X && point.X <= Math.Max(segStart.X, segEnd.X) &&
                    Math.Min(segStart.Y, segEnd.Y) <= point.Y && point.Y <= Math.Max(segStart.Y, segEnd.Y);

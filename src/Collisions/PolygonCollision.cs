@@ -21,16 +21,16 @@ namespace ObraDex.Collisions
         /// <summary>
         /// Setting Vertices directly skips the hull step and does not refresh the centre.
         /// </summary>
-        public List<Microsoft.Xna.Framework.Vector2> Vertices { get; set; }
+        public List<Vector2> Vertices { get; set; }
 
         public PolygonCollision()
         {
             // An empty polygon collides with nothing, because every test returns false for fewer
             // than 3 (point, circle) or 2 (SAT) vertices.
-            Vertices = new List<Microsoft.Xna.Framework.Vector2>();
+            Vertices = new List<Vector2>();
         }
 
-        public PolygonCollision(List<Microsoft.Xna.Framework.Vector2> points)
+        public PolygonCollision(List<Vector2> points)
         {
             Vertices = ComputeConvexHull(points);
             UpdateCenter();
@@ -39,14 +39,14 @@ namespace ObraDex.Collisions
         /// <summary>
         /// Graham scan returning counter-clockwise convex hull vertices.
         /// </summary>
-        public static List<Microsoft.Xna.Framework.Vector2> ComputeConvexHull(List<Microsoft.Xna.Framework.Vector2> points)
+        public static List<Vector2> ComputeConvexHull(List<Vector2> points)
         {
             // Fewer than 3 points are copied as they are; null gives an empty list.
             if (points == null || points.Count < 3)
-                return new List<Microsoft.Xna.Framework.Vector2>(points ?? new List<Microsoft.Xna.Framework.Vector2>());
+                return new List<Vector2>(points ?? new List<Vector2>());
 
             // pick lowest point (min Y, then min X)
-            Microsoft.Xna.Framework.Vector2 pivot = points[0];
+            Vector2 pivot = points[0];
             foreach (var p in points)
             {
                 // Ties on Y are broken by the smaller X so the pivot is unique.
@@ -57,10 +57,10 @@ namespace ObraDex.Collisions
             // sort by polar angle then by distance
             var sorted = points.Where(p => p != pivot)
                 .OrderBy(p => Math.Atan2(p.Y - pivot.Y, p.X - pivot.X))
-                .ThenBy(p => Microsoft.Xna.Framework.Vector2.DistanceSquared(pivot, p))
+                .ThenBy(p => Vector2.DistanceSquared(pivot, p))
                 .ToList();
 
-            var hull = new Stack<Microsoft.Xna.Framework.Vector2>();
+            var hull = new Stack<Vector2>();
             hull.Push(pivot);
 
             foreach (var pt in sorted)
@@ -84,7 +84,7 @@ namespace ObraDex.Collisions
         }
 
         // cross product of vectors (a-o) and (b-o)
-        private static float Cross(Microsoft.Xna.Framework.Vector2 o, Microsoft.Xna.Framework.Vector2 a, Microsoft.Xna.Framework.Vector2 b)
+        private static float Cross(Vector2 o, Vector2 a, Vector2 b)
         {
             return (a.X - o.X) * (b.Y - o.Y) - (a.Y - o.Y) * (b.X - o.X);
         }
@@ -129,12 +129,12 @@ namespace ObraDex.Collisions
         // ============================================================
         public bool IsCollision(RectangleCollision rect)
         {
-            var rectVerts = new List<Microsoft.Xna.Framework.Vector2>
+            var rectVerts = new List<Vector2>
             {
-                new Microsoft.Xna.Framework.Vector2(rect.LeftX, rect.TopY),
-                new Microsoft.Xna.Framework.Vector2(rect.RightX, rect.TopY),
-                new Microsoft.Xna.Framework.Vector2(rect.RightX, rect.BottomY),
-                new Microsoft.Xna.Framework.Vector2(rect.LeftX, rect.BottomY)
+                new Vector2(rect.LeftX, rect.TopY),
+                new Vector2(rect.RightX, rect.TopY),
+                new Vector2(rect.RightX, rect.BottomY),
+                new Vector2(rect.LeftX, rect.BottomY)
             };
             return SATOverlap(this.Vertices, rectVerts);
         }
@@ -154,14 +154,14 @@ namespace ObraDex.Collisions
 
             // Squared distances avoid square roots. Example: radius 5 gives r2 = 25.
             float r2 = circle.Radius * circle.Radius;
-            var center = new Microsoft.Xna.Framework.Vector2(circle.CenterX, circle.CenterY);
+            var center = new Vector2(circle.CenterX, circle.CenterY);
 
             for (int i = 0; i < Vertices.Count; i++)
             {
                 var a = Vertices[i];
                 var b = Vertices[(i + 1) % Vertices.Count];
                 var closest = ClosestPointOnSegment(center, a, b);
-                if (Microsoft.Xna.Framework.Vector2.DistanceSquared(center, closest) <= r2)
+                if (Vector2.DistanceSquared(center, closest) <= r2)
                     return true;
             }
 
@@ -173,12 +173,12 @@ namespace ObraDex.Collisions
         // ============================================================
         public bool IsCollision(DiamondCollision diamond)
         {
-            var diamVerts = new List<Microsoft.Xna.Framework.Vector2>
+            var diamVerts = new List<Vector2>
             {
-                new Microsoft.Xna.Framework.Vector2(diamond.CenterX, diamond.TopY),
-                new Microsoft.Xna.Framework.Vector2(diamond.RightX, diamond.CenterY),
-                new Microsoft.Xna.Framework.Vector2(diamond.CenterX, diamond.BottomY),
-                new Microsoft.Xna.Framework.Vector2(diamond.LeftX, diamond.CenterY)
+                new Vector2(diamond.CenterX, diamond.TopY),
+                new Vector2(diamond.RightX, diamond.CenterY),
+                new Vector2(diamond.CenterX, diamond.BottomY),
+                new Vector2(diamond.LeftX, diamond.CenterY)
             };
             return SATOverlap(this.Vertices, diamVerts);
         }
@@ -190,14 +190,14 @@ namespace ObraDex.Collisions
             // Vertices are translated by the same offset, so shape and centre stay together.
             for (int i = 0; i < Vertices.Count; i++)
             {
-                Vertices[i] = new Microsoft.Xna.Framework.Vector2(Vertices[i].X + dx, Vertices[i].Y + dy);
+                Vertices[i] = new Vector2(Vertices[i].X + dx, Vertices[i].Y + dy);
             }
             CenterX = x;
             CenterY = y;
         }
 
         public void Draw(Color? drawColor = null, bool alwaysDraw = false) { }
-        public void DrawEditing(Color color, Microsoft.Xna.Framework.Vector2? rubberBandTarget = null) { }
+        public void DrawEditing(Color color, Vector2? rubberBandTarget = null) { }
 
         #region Helpers
 
@@ -215,7 +215,7 @@ namespace ObraDex.Collisions
         /// <summary>
         /// Separating Axis Theorem overlap test for two convex polygons.
         /// </summary>
-        private static bool SATOverlap(List<Microsoft.Xna.Framework.Vector2> polyA, List<Microsoft.Xna.Framework.Vector2> polyB)
+        private static bool SATOverlap(List<Vector2> polyA, List<Vector2> polyB)
         {
             // Two vertices are accepted, so a segment can be tested, but fewer return false with
             // no overlap.
@@ -228,7 +228,7 @@ namespace ObraDex.Collisions
                 var edge = polyA[(i + 1) % polyA.Count] - polyA[i];
                 // The axis is left unnormalised; the min and max ranges share its scale, so the
                 // comparison still holds.
-                var axis = new Microsoft.Xna.Framework.Vector2(-edge.Y, edge.X); // perpendicular
+                var axis = new Vector2(-edge.Y, edge.X); // perpendicular
 
                 ProjectOntoAxis(polyA, axis, out float minA, out float maxA);
                 ProjectOntoAxis(polyB, axis, out float minB, out float maxB);
@@ -242,7 +242,7 @@ namespace ObraDex.Collisions
             for (int i = 0; i < polyB.Count; i++)
             {
                 var edge = polyB[(i + 1) % polyB.Count] - polyB[i];
-                var axis = new Microsoft.Xna.Framework.Vector2(-edge.Y, edge.X);
+                var axis = new Vector2(-edge.Y, edge.X);
 
                 ProjectOntoAxis(polyA, axis, out float minA, out float maxA);
                 ProjectOntoAxis(polyB, axis, out float minB, out float maxB);
@@ -254,28 +254,28 @@ namespace ObraDex.Collisions
             return true;
         }
 
-        private static void ProjectOntoAxis(List<Microsoft.Xna.Framework.Vector2> poly, Microsoft.Xna.Framework.Vector2 axis, out float min, out float max)
+        private static void ProjectOntoAxis(List<Vector2> poly, Vector2 axis, out float min, out float max)
         {
             // The first vertex seeds both min and max, so poly must be non-empty; SATOverlap
             // ensures at least 2 vertices.
-            float dot = Microsoft.Xna.Framework.Vector2.Dot(poly[0], axis);
+            float dot = Vector2.Dot(poly[0], axis);
             min = dot;
             max = dot;
             for (int i = 1; i < poly.Count; i++)
             {
-                dot = Microsoft.Xna.Framework.Vector2.Dot(poly[i], axis);
+                dot = Vector2.Dot(poly[i], axis);
                 if (dot < min) min = dot;
                 if (dot > max) max = dot;
             }
         }
 
-        private static Microsoft.Xna.Framework.Vector2 ClosestPointOnSegment(Microsoft.Xna.Framework.Vector2 point, Microsoft.Xna.Framework.Vector2 a, Microsoft.Xna.Framework.Vector2 b)
+        private static Vector2 ClosestPointOnSegment(Vector2 point, Vector2 a, Vector2 b)
         {
             var ab = b - a;
             float lengthSq = ab.LengthSquared();
             // A repeated vertex makes a zero-length edge; returning a avoids dividing by zero.
             if (lengthSq == 0) return a;
-            float t = Math.Max(0f, Math.Min(1f, Microsoft.Xna.Framework.Vector2.Dot(point - a, ab) / lengthSq));
+            float t = Math.Max(0f, Math.Min(1f, Vector2.Dot(point - a, ab) / lengthSq));
             return a + t * ab;
         }
         #endregion

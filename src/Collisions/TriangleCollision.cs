@@ -50,9 +50,6 @@ public class TriangleCollision : ICollision
 
     public TriangleCollision(int originX, int originY, Vector2 direction, int length, double degreeSpread)
     {
-        int centerX = originX;
-        int centerY = originY;
-
         // Normalizing a zero vector gives NaN components, so the caller must pass a nonzero
         // direction.
         direction.Normalize();
@@ -70,16 +67,15 @@ public class TriangleCollision : ICollision
         int radC_x = (int)(length * Math.Cos(directionAngleRad - spreadRad));
         int radC_y = (int)(length * Math.Sin(directionAngleRad - spreadRad));
 
-        var points = new List<Vector2>
+        Points = new List<Vector2>
         {
             Vector2.Zero,
             new Vector2(radB_x, radB_y),
             new Vector2(radC_x, radC_y)
         };
-        Points = points;
         
-        CenterX = centerX;
-        CenterY = centerY;
+        CenterX = originX;
+        CenterY = originY;
         Length = length;
       
         DegreeSpread = degreeSpread;
@@ -99,10 +95,7 @@ public class TriangleCollision : ICollision
         C = -C;
 
         Vector2 newCenter = GetCentroid();
-        var deltaX = currentCenter.X - newCenter.X;
-        var deltaY = currentCenter.Y - newCenter.Y;
-
-        var delta = new Vector2(deltaX, deltaY);
+        var delta = currentCenter - newCenter;
 
         // Moves the flipped points back so that GetCentroid returns the same value as before the
         // flip.
@@ -170,13 +163,12 @@ public class TriangleCollision : ICollision
         var radC_y = (int)(Length * Math.Sin(directionAngleRad - spreadRad));
 
         // The new list resets A to zero and drops any earlier Rotate180 offset.
-        var points = new List<Vector2>
+        Points = new List<Vector2>
         {
             Vector2.Zero,
             new Vector2(radB_x, radB_y),
             new Vector2(radC_x, radC_y)
         };
-        Points = points;
     }
 
     public void UpdateLength(int newLength)
