@@ -159,7 +159,7 @@ namespace ObraDex
 
         // Milestone timing
         private double _simTimeSeconds = 0.0;
-        private double _nextMilestoneSeconds = 60.0;
+        private double _nextMilestoneSeconds = MilestoneIntervalSeconds;
         private const double MilestoneIntervalSeconds = 60.0;
 
         // Phase management
@@ -1095,7 +1095,7 @@ namespace ObraDex
                     Texture2D tankSprite = Admin.Graphics.Current.SpritesByName[player.TankBaseSpriteName];
                     // Hulls are always drawn 290 px wide whatever the texture resolution. Mount
                     // points, turrets and hit bars all derive from this same scale.
-                    float tankScale = 290f / tankSprite.Width;
+                    float tankScale = (float)Player.TANK_SIZE / tankSprite.Width;
                     Vector2 tankOrigin = new Vector2(tankSprite.Width / 2f, tankSprite.Height / 2f);
                     Color tankDrawColor = (player.HullColorOverride ?? Color.White) * player.SpawnAlpha;
                     Admin.Graphics.Current.SpriteB.Draw(
@@ -1120,11 +1120,11 @@ namespace ObraDex
                 {
                     // Recompute tank sprite properties for this scope
                     Texture2D tankSprite = Admin.Graphics.Current.SpritesByName[player.TankBaseSpriteName];
-                    float tankScale = 290f / tankSprite.Width;
+                    float tankScale = (float)Player.TANK_SIZE / tankSprite.Width;
                     Vector2 mountWorld = GetMountWorldPos(player, tankSprite, tankScale);
 
                     Texture2D turretSprite = Admin.Graphics.Current.SpritesByName[player.TurretSpriteName];
-                    float turretScale = 290f / turretSprite.Width;
+                    float turretScale = (float)Player.TANK_SIZE / turretSprite.Width;
                     Vector2 pivot = Player.TurretPivotPoints[player.TurretType];
                     Admin.Graphics.Current.SpriteB.Draw(
                         turretSprite,
@@ -1147,13 +1147,13 @@ namespace ObraDex
                 if (player.IsActive)
                 {
                     Texture2D tankSprite = Admin.Graphics.Current.SpritesByName[player.TankBaseSpriteName];
-                    float tankScale = 290f / tankSprite.Width;
+                    float tankScale = (float)Player.TANK_SIZE / tankSprite.Width;
                     Vector2 mountWorld = GetMountWorldPos(player, tankSprite, tankScale);
 
                     // The head is drawn 105 px across (radius 52.5) times HeadScales, and the
                     // border ring extends 6 px beyond it. With HeadScale 1 the radius is 58.5, so
                     // the 256 px disc is scaled by 117/256 ≈ 0.457.
-                    float borderRadius = 52.5f * Player.HeadScales[player.TurretType] + 6f;
+                    float borderRadius = Player.HEAD_SIZE / 2f * Player.HeadScales[player.TurretType] + 6f;
                     float borderScale = borderRadius * 2 / _circleTexture!.Width;
                     Vector2 circleOrigin = new Vector2(_circleTexture.Width / 2f, _circleTexture.Height / 2f);
                     // In FFA all players share one TeamColor, so a neutral white ring and initial
@@ -1187,11 +1187,11 @@ namespace ObraDex
                 if (player.IsActive)
                 {
                     Texture2D tankSprite = Admin.Graphics.Current.SpritesByName[player.TankBaseSpriteName];
-                    float tankScale = 290f / tankSprite.Width;
+                    float tankScale = (float)Player.TANK_SIZE / tankSprite.Width;
                     Vector2 mountWorld = GetMountWorldPos(player, tankSprite, tankScale);
 
                     Texture2D charSprite = Admin.Graphics.Current.SpritesByName[player.CharacterSpriteName];
-                    float headScale = (105f / charSprite.Width) * Player.HeadScales[player.TurretType];
+                    float headScale = ((float)Player.HEAD_SIZE / charSprite.Width) * Player.HeadScales[player.TurretType];
                     Vector2 headOrigin = new Vector2(charSprite.Width / 2f, charSprite.Height / 2f);
                     Admin.Graphics.Current.SpriteB.Draw(
                         charSprite,
@@ -1214,9 +1214,9 @@ namespace ObraDex
                 if (player.IsActive && player.IsCaptain)
                 {
                     Texture2D captainTankSprite = Admin.Graphics.Current.SpritesByName[player.TankBaseSpriteName];
-                    float captainTankScale = 290f / captainTankSprite.Width;
+                    float captainTankScale = (float)Player.TANK_SIZE / captainTankSprite.Width;
                     Vector2 mountWorld = GetMountWorldPos(player, captainTankSprite, captainTankScale);
-                    float borderRadius = 52.5f * Player.HeadScales[player.TurretType] + 6f;
+                    float borderRadius = Player.HEAD_SIZE / 2f * Player.HeadScales[player.TurretType] + 6f;
                     DrawCaptainStars(mountWorld, borderRadius, player.SpawnAlpha);
                 }
             }
@@ -1232,11 +1232,11 @@ namespace ObraDex
                     if (player.IsActive)
                     {
                         Texture2D tankSpriteInit = Admin.Graphics.Current.SpritesByName[player.TankBaseSpriteName];
-                        float tsInit = 290f / tankSpriteInit.Width;
+                        float tsInit = (float)Player.TANK_SIZE / tankSpriteInit.Width;
                         Vector2 mwInit = GetMountWorldPos(player, tankSpriteInit, tsInit);
                         string initial = player.CharacterName.Substring(0, 1).ToUpper();
                         Vector2 initialSize = initialsFont.MeasureString(initial);
-                        float headSizeInit = 52.5f * Player.HeadScales[player.TurretType];
+                        float headSizeInit = Player.HEAD_SIZE / 2f * Player.HeadScales[player.TurretType];
                         Vector2 initialPos = new Vector2(
                             mwInit.X - initialSize.X / 2f,
                             mwInit.Y + headSizeInit * 1.0f - initialSize.Y / 2f);
@@ -1269,9 +1269,9 @@ namespace ObraDex
                     int barW = (int)(64f * hpScale);
                     int barH = (int)(16f * hpScale);
                     Texture2D tankSpriteHP = Admin.Graphics.Current.SpritesByName[player.TankBaseSpriteName];
-                    float tsHP = 290f / tankSpriteHP.Width;
+                    float tsHP = (float)Player.TANK_SIZE / tankSpriteHP.Width;
                     Vector2 mwHP = GetMountWorldPos(player, tankSpriteHP, tsHP);
-                    float headSizeHP = 52.5f * Player.HeadScales[player.TurretType];
+                    float headSizeHP = Player.HEAD_SIZE / 2f * Player.HeadScales[player.TurretType];
                     int barX = (int)mwHP.X - barW / 2;
                     // The bar sits above the border ring (head radius + 6 px) with a 4 px gap.
                     int barY = (int)mwHP.Y - (int)(headSizeHP + 6f) - barH - 4;
@@ -1408,7 +1408,7 @@ namespace ObraDex
                 if (Admin.Graphics.Current.SpritesByName.TryGetValue(spriteKey, out Texture2D flashTexture))
                 {
                     // Rotation pivot: toward the bottom of the fire clip
-                    float pivotY = flashTexture.Height / 2f + flashTexture.Height / 2f * 0.35f;
+                    float pivotY = flashTexture.Height / 2f + flashTexture.Height / 2f * MuzzleFlash.SpriteOriginYShift;
                     Vector2 flashOrigin = new Vector2(flashTexture.Width / 2f, pivotY);
                     float flashScale = 192f / flashTexture.Width;
 
@@ -1435,7 +1435,7 @@ namespace ObraDex
             }
 
             Texture2D projTexture = Admin.Graphics.Current.SpritesByName["cannonball"];
-            float projScale = 27f / projTexture.Width;
+            float projScale = Projectile.DisplayRadius * 2f / projTexture.Width;
             Vector2 projOrigin = new Vector2(projTexture.Width / 2f, projTexture.Height / 2f);
 
             Admin.Graphics.Current.SpriteB.Begin();
@@ -1572,7 +1572,7 @@ namespace ObraDex
             // Per-round state is reset here, not in Setup, because Setup runs two phases earlier.
             // The minimum combat hold is set to 180 frames.
             _simTimeSeconds = 0.0;
-            _nextMilestoneSeconds = 60.0;
+            _nextMilestoneSeconds = MilestoneIntervalSeconds;
             _minCombatFrames = EliminationHoldFrames;
             _roundEndTimer = -1;
             _roundWinner = null;

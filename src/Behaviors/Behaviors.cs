@@ -78,10 +78,10 @@ internal static class BehaviorHelpers
         // BaseRotation only. A turn made in the same step is not included.
         var verts = new List<Vector2>(4)
         {
-            HullVert(-80f, -105f, nextX, nextY, cos, sin),
-            HullVert( 80f, -105f, nextX, nextY, cos, sin),
-            HullVert( 80f,  105f, nextX, nextY, cos, sin),
-            HullVert(-80f,  105f, nextX, nextY, cos, sin),
+            HullVert(-Player.HullHalfW, -Player.HullHalfH, nextX, nextY, cos, sin),
+            HullVert( Player.HullHalfW, -Player.HullHalfH, nextX, nextY, cos, sin),
+            HullVert( Player.HullHalfW,  Player.HullHalfH, nextX, nextY, cos, sin),
+            HullVert(-Player.HullHalfW,  Player.HullHalfH, nextX, nextY, cos, sin),
         };
 
         var hypothetical = new Collisions.PolygonCollision { Vertices = verts };
@@ -133,7 +133,7 @@ internal static class BehaviorHelpers
     {
         // Derive hull texture scale using the same formula as the renderer
         if (!Graphics.Current.SpritesByName.TryGetValue(self.TankBaseSpriteName, out var hullTex)) return;
-        const float hullWidthPx = 290f;
+        const float hullWidthPx = Player.TANK_SIZE;
         // The scale maps sprite pixels to a 290 px hull. A 580 px wide texture gives a scale of
         // 0.5.
         float hullScale = hullWidthPx / hullTex.Width;
@@ -175,7 +175,7 @@ internal static class BehaviorHelpers
     {
         // Derive hull texture scale using the same formula as the renderer
         if (!Graphics.Current.SpritesByName.TryGetValue(self.TankBaseSpriteName, out var hullTex)) return;
-        const float hullWidthPx = 290f;
+        const float hullWidthPx = Player.TANK_SIZE;
         float hullScale = hullWidthPx / hullTex.Width;
 
         // Mount offset from tank base CENTER (sprite-pixel space, same origin as MuzzleFlash math)

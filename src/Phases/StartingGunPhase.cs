@@ -125,7 +125,7 @@ public class StartingGunPhase
             // The fade starts once the timer drops below 50 and removes 1/50 of alpha per frame,
             // so the text reaches 0 by the time the timer reaches 0.
             if (_fightTimer < FightFadeStartAt)   // hold full opacity for the first 40 frames, then fade
-                _fightAlpha = Math.Max(0f, _fightAlpha - (1.0f / 50f));
+                _fightAlpha = Math.Max(0f, _fightAlpha - (1.0f / FightFadeStartAt));
             if (_fightTimer <= 0f) IsComplete = true;
 
             // Wiggle: pick a new random target within radius when the timer expires

@@ -299,7 +299,7 @@ public class TeamPickPhase
         int teamCols = isFfa ? 1 : _distinctTeams.Count;
         // Uses the same 80px side margins as GetColumnCenterX, so headers line up over the
         // columns.
-        float overallColW = (sw - 160f) / teamCols;
+        float overallColW = (sw - ColPortSize * 2f) / teamCols;
 
         // Pass 1: team header labels — always visible
         g.SpriteB.Begin(SpriteSortMode.Deferred, null, null, null, null, null, null);
@@ -320,7 +320,7 @@ public class TeamPickPhase
                 var team  = _distinctTeams[i];
                 string label = TeamLabel(team);
                 Color  col   = TeamToColor(team);
-                float  colCentre = 80f + overallColW * i + overallColW / 2f;
+                float  colCentre = ColPortSize + overallColW * i + overallColW / 2f;
                 var sz = g.Fonts["arial-72"].MeasureString(label);
                 g.SpriteB.DrawString(
                     g.Fonts["arial-72"],

@@ -440,7 +440,7 @@ namespace ObraDex.Phases
             bool all    = true;
             // A tank counts as gone once it is 290 px past the right edge, so it is fully off
             // screen before it is hidden.
-            float exitX = width + 290;
+            float exitX = width + Player.TANK_SIZE;
 
             // Names appear at 35% width; players stop to bounce at 50% width.
             float winnersFinishX = width * 0.35f;
