@@ -542,16 +542,16 @@ namespace ObraDex
                     player.IsDying = true;
                     player.CurrentBehavior = null;
                     // Death velocity: direction from nearest enemy, away from them
-                    Player? dInf = BehaviorHelpers.FindNearestEnemy(player, Players);
+                    Player? nearestEnemy = BehaviorHelpers.FindNearestEnemy(player, Players);
                     // Atan2 of (player − enemy) points away from the nearest enemy, so the wreck
                     // flies off from its killer's side. With no enemy found, a random direction is
                     // used.
-                    float dAngle = dInf != null
-                        ? MathF.Atan2(player.Ypos - dInf.Ypos, player.Xpos - dInf.Xpos)
+                    float deathAngle = nearestEnemy != null
+                        ? MathF.Atan2(player.Ypos - nearestEnemy.Ypos, player.Xpos - nearestEnemy.Xpos)
                         : (float)(Admin.Ran.Current.NextDouble() * Math.PI * 2);
                     // Wrecks fly at 6-12 px per frame and spin in a random direction.
-                    float dSpeed = Admin.Ran.Current.Next(6f, 12f);
-                    player.DeathVelocity = new Vector2(MathF.Cos(dAngle), MathF.Sin(dAngle)) * dSpeed;
+                    float deathSpeed = Admin.Ran.Current.Next(6f, 12f);
+                    player.DeathVelocity = new Vector2(MathF.Cos(deathAngle), MathF.Sin(deathAngle)) * deathSpeed;
                     player.DeathSpinRate = Admin.Ran.Current.Next(0.08f, 0.18f)
                         * (Admin.Ran.Current.Next(0, 1) == 0 ? 1 : -1);
                 }
@@ -640,7 +640,7 @@ namespace ObraDex
                 }
                 else
                 {
-                    // Team modes (existing)
+                    // Team modes
                     int aliveTeams = Players
                         .Where(p => p.IsActive && !p.IsDying)
                         .Select(p => p.Team)
@@ -781,7 +781,7 @@ namespace ObraDex
                 return;
             }
 
-            // Determine team count (existing team modes)
+            // Determine team count
             int numTeams = CurrentSimType == SimulationType.ThreeTeamPos1
                         || CurrentSimType == SimulationType.ThreeTeamPos2
                 ? 3 : 2;
@@ -1231,15 +1231,15 @@ namespace ObraDex
                 {
                     if (player.IsActive)
                     {
-                        Texture2D tankSpriteInit = Admin.Graphics.Current.SpritesByName[player.TankBaseSpriteName];
-                        float tsInit = (float)Player.TANK_SIZE / tankSpriteInit.Width;
-                        Vector2 mwInit = GetMountWorldPos(player, tankSpriteInit, tsInit);
+                        Texture2D tankSprite = Admin.Graphics.Current.SpritesByName[player.TankBaseSpriteName];
+                        float tankScale = (float)Player.TANK_SIZE / tankSprite.Width;
+                        Vector2 mountWorld = GetMountWorldPos(player, tankSprite, tankScale);
                         string initial = player.CharacterName.Substring(0, 1).ToUpper();
                         Vector2 initialSize = initialsFont.MeasureString(initial);
-                        float headSizeInit = Player.HEAD_SIZE / 2f * Player.HeadScales[player.TurretType];
+                        float headRadius = Player.HEAD_SIZE / 2f * Player.HeadScales[player.TurretType];
                         Vector2 initialPos = new Vector2(
-                            mwInit.X - initialSize.X / 2f,
-                            mwInit.Y + headSizeInit * 1.0f - initialSize.Y / 2f);
+                            mountWorld.X - initialSize.X / 2f,
+                            mountWorld.Y + headRadius - initialSize.Y / 2f);
                         Admin.Graphics.Current.SpriteB.DrawString(
                             initialsFont, initial,
                             initialPos + new Vector2(2, 2),
@@ -1268,13 +1268,13 @@ namespace ObraDex
                     float hpScale = MathHelper.Clamp(0.9f + (player.EffectiveMaxHealth - 60f) / 100f * 0.2f, 0.9f, 1.1f);
                     int barW = (int)(64f * hpScale);
                     int barH = (int)(16f * hpScale);
-                    Texture2D tankSpriteHP = Admin.Graphics.Current.SpritesByName[player.TankBaseSpriteName];
-                    float tsHP = (float)Player.TANK_SIZE / tankSpriteHP.Width;
-                    Vector2 mwHP = GetMountWorldPos(player, tankSpriteHP, tsHP);
-                    float headSizeHP = Player.HEAD_SIZE / 2f * Player.HeadScales[player.TurretType];
-                    int barX = (int)mwHP.X - barW / 2;
+                    Texture2D tankSprite = Admin.Graphics.Current.SpritesByName[player.TankBaseSpriteName];
+                    float tankScale = (float)Player.TANK_SIZE / tankSprite.Width;
+                    Vector2 mountWorld = GetMountWorldPos(player, tankSprite, tankScale);
+                    float headRadius = Player.HEAD_SIZE / 2f * Player.HeadScales[player.TurretType];
+                    int barX = (int)mountWorld.X - barW / 2;
                     // The bar sits above the border ring (head radius + 6 px) with a 4 px gap.
-                    int barY = (int)mwHP.Y - (int)(headSizeHP + 6f) - barH - 4;
+                    int barY = (int)mountWorld.Y - (int)(headRadius + 6f) - barH - 4;
                     // Green background (full HP)
                     Admin.Graphics.Current.SpriteB.Draw(_pixelTexture!,
                         new Rectangle(barX, barY, barW, barH),
@@ -1495,9 +1495,8 @@ namespace ObraDex
 
                 Vector2 textSize = font.MeasureString(msg.Text);
                 float textX = (Admin.Graphics.Current.ScreenWidth - textSize.X) / 2f;
-                // Row spacing reuses EliminationFadeFrames (90) as a pixel offset, so slot 2 is
-                // drawn at y = 220. Changing the fade duration also moves the rows.
-                float textY = 40f + msg.Slot * EliminationFadeFrames; // top, each +90
+                // Rows are 90 px apart, so slot 2 is drawn at y = 220.
+                float textY = 40f + msg.Slot * 90f; // top, each +90
 
                 Color outlineColor = Color.Black * alpha;
 
@@ -1692,16 +1691,16 @@ namespace ObraDex
                 }
 
                 // Exit on mouse movement
-                var mouseDest = new Vector2(
-                    (float)_currentMouseState.Position.X,
-                    (float)_currentMouseState.Position.Y);
                 var mouseCurrent = new Vector2(
-                    (float)_previousMouseState.Position.X,
-                    (float)_previousMouseState.Position.Y);
+                    _currentMouseState.Position.X,
+                    _currentMouseState.Position.Y);
+                var mousePrevious = new Vector2(
+                    _previousMouseState.Position.X,
+                    _previousMouseState.Position.Y);
                 // Mouse exit fires on any move of at least 1 between two successive Update calls,
                 // as measured by Global.ApproxDist. The 10-frame gate above is what keeps the
                 // first comparison from firing: that one is against a default MouseState at (0,0).
-                if (Global.ApproxDist(mouseDest, mouseCurrent) >= 1)
+                if (Global.ApproxDist(mouseCurrent, mousePrevious) >= 1)
                 {
                     this.Exit();
                 }
