@@ -71,7 +71,7 @@ public class TeamPickPhase
     private const int   PortSize       = 110;
     private const int   ColPortSize    = 80;    // smaller portrait size in column slots
     private const float ColPortOffsetLeft = 36f; // shift column portrait left so its centre aligns with nameplate
-    private const float ColPortNameHeight = 30f; // Y of the team header labels
+    private const float TeamHeaderY       = 30f; // Y of the team header labels
     private const float ColPortGap        = 8f;  // horizontal gap between portrait and name
     private const float ColPortSlotH      = 118f; // vertical distance between column slot centres
     private const float ColPortStartY     = 145f; // first column slot Y (before +40 offset)
@@ -310,7 +310,7 @@ public class TeamPickPhase
             g.SpriteB.DrawString(
                 g.Fonts["arial-72"],
                 label,
-                new Vector2(sw / 2f - sz.X / 2f, ColPortNameHeight),
+                new Vector2(sw / 2f - sz.X / 2f, TeamHeaderY),
                 ColGrey);
         }
         else
@@ -325,7 +325,7 @@ public class TeamPickPhase
                 g.SpriteB.DrawString(
                     g.Fonts["arial-72"],
                     label,
-                    new Vector2(colCentre - sz.X / 2f, ColPortNameHeight),
+                    new Vector2(colCentre - sz.X / 2f, TeamHeaderY),
                     col);
             }
         }
@@ -440,11 +440,11 @@ public class TeamPickPhase
     private static void DrawCaptainStars(SpriteBatch sb, Vector2 center, float borderRadius, float alpha)
     {
         if (!Graphics.Current.SpritesByName.TryGetValue("star", out var tex)) return;
-        // The orbit is at least 16px. For a settled portrait, radius 45 gives orbit 18, star
-        // distance 54 and a star 18px wide.
-        float orbitR    = Math.Max(16f, borderRadius * 0.4f);
-        float starDist  = borderRadius + orbitR * 0.5f;
-        float starScale = orbitR / tex.Width;
+        // A star is at least 16px wide. For a settled portrait, radius 45 gives a star 18px
+        // wide at star distance 54.
+        float starSize  = Math.Max(16f, borderRadius * 0.4f);
+        float starDist  = borderRadius + starSize * 0.5f;
+        float starScale = starSize / tex.Width;
         var origin = new Vector2(tex.Width / 2f, tex.Height / 2f);
         foreach (float angle in CaptainStarAngles)
         {

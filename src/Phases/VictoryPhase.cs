@@ -90,7 +90,7 @@ namespace ObraDex.Phases
         private readonly List<ParadeEntry> _parade;
 
         // -------------------------------------------------------
-        // Crowd (gravity-jump style, like Background.cs)
+        // Crowd (gravity-jump style)
         // -------------------------------------------------------
 
         private class CrowdEntry
@@ -211,7 +211,7 @@ namespace ObraDex.Phases
         public VictoryPhase(
             List<Player> winners,
             TeamColor winningTeam,
-            List<ValueTuple<string, string>> nonPlayerCharacters,
+            List<(string Name, string Sprite)> nonPlayerCharacters,
             Texture2D bgTexture,
             Effect circleCropEffect,
             Texture2D circleTexture,
@@ -228,12 +228,12 @@ namespace ObraDex.Phases
             // Pre-calculate title/subtitle layout
             // ------------------------------------------------------------------
             var graphics = Graphics.Current;
-            var title48  = graphics.Fonts["arial-96"];      // re-use 96pt for title
-            var sub32    = graphics.Fonts["arial-72"];
+            var titleFont = graphics.Fonts["arial-96"];      // re-use 96pt for title
+            var subFont   = graphics.Fonts["arial-72"];
 
             // The title's measured height places the subtitle, so a taller title font pushes the
             // subtitle down with it.
-            float titleH = title48.MeasureString("Congratulations,").Y;
+            float titleH = titleFont.MeasureString("Congratulations,").Y;
             _titleY = 70;
             // Team subtitle sits directly below the congratulations title
             const float linePitch = 14;
@@ -241,7 +241,7 @@ namespace ObraDex.Phases
             _subY = _titleY + titleH + linePitch;
 
             // Total content block height (from title top to bottom of subtitle)
-            float subH   = sub32.MeasureString(_teamLabel).Y;
+            float subH   = subFont.MeasureString(_teamLabel).Y;
             // The starting offset hides the whole title and subtitle block plus 60 px above the
             // top edge. The block then eases down to rest. Both lines use the same offset, so they
             // move together.
@@ -276,13 +276,13 @@ namespace ObraDex.Phases
 
             // The "center" of the parade for players is on the background because they are painted into the 
             //  finish line location on the image itself.
-            float paradeCenterX = bgOffsetY + 818  * scaleFactor;
-            float paradeCenterX2 = bgOffsetY + 997  * scaleFactor;
+            float paradeCenterY = bgOffsetY + 818  * scaleFactor;
+            float paradeCenterY2 = bgOffsetY + 997  * scaleFactor;
             // The jitter grows with the backdrop scale, so the spread stays the same relative to
             // the painted image.
             float yJitter       = 55 * scaleFactor;  // scale jitter for background
 
-            float[] playerCenterX = new float[] { paradeCenterX, paradeCenterX2 };
+            float[] paradeLaneY = new float[] { paradeCenterY, paradeCenterY2 };
 
             // Build full parade: winners lined up off-screen to the left
             _parade = new List<ParadeEntry>(shuffled.Count);
@@ -294,9 +294,9 @@ namespace ObraDex.Phases
             float currentOffset = -225f;
             foreach (var p in shuffled)
             {
-                int randTeam = Admin.Ran.Current.Next(0, 1);
+                int lane = Admin.Ran.Current.Next(0, 1);
 
-                float yCenter = playerCenterX[randTeam] + Admin.Ran.Current.Next(-yJitter, yJitter);
+                float yCenter = paradeLaneY[lane] + Admin.Ran.Current.Next(-yJitter, yJitter);
                 // Leftover match state is overwritten here: position, facing, visibility and
                 // dying. This makes every winner drive in facing the same way and fully visible.
                 p.Xpos           = currentOffset;  // far off-screen left
@@ -308,16 +308,16 @@ namespace ObraDex.Phases
                 p.IsDying        = false;
 
                 // Each winner gets its own speed. Faster ones can close the gap on the tank ahead.
-                var speed = (float)Admin.Ran.Current.Next(2.8f, 3.8f);
+                var speed = Admin.Ran.Current.Next(2.8f, 3.8f);
                 _parade.Add(new ParadeEntry { Player = p, Speed = speed, BaseYpos = yCenter });
-                currentOffset -= (float)Admin.Ran.Current.Next(1150, 1450);
+                currentOffset -= Admin.Ran.Current.Next(1150, 1450);
             }
 
             // ------------------------------------------------------------------
             // Crowd — non-player crew
             // ------------------------------------------------------------------
             int crowdCount = Admin.Ran.Current.Next(7, 30);
-            var shuffledCrew = new List<ValueTuple<string, string>>(nonPlayerCharacters);
+            var shuffledCrew = new List<(string Name, string Sprite)>(nonPlayerCharacters);
             ShuffleList(shuffledCrew);
             // The crowd can never hold more people than there are crew entries, so an empty crew
             // list gives an empty crowd.
@@ -376,7 +376,7 @@ namespace ObraDex.Phases
                 crowdRestPositions.Add(candidatePos);
                 _crowd.Add(new CrowdEntry
                 {
-                    SpriteName = shuffledCrew[i].Item2,
+                    SpriteName = shuffledCrew[i].Sprite,
                     RestPos    = candidatePos,
                     JumpY      = 0f,
                     JumpVel    = 0f,
@@ -443,8 +443,8 @@ namespace ObraDex.Phases
             float exitX = width + Player.TANK_SIZE;
 
             // Names appear at 35% width; players stop to bounce at 50% width.
-            float winnersFinishX = width * 0.35f;
-            float crewFinishX    = width * 0.5f;
+            float nameTriggerX = width * 0.35f;
+            float stopX        = width * 0.5f;
             
             foreach (var entry in _parade)
             {
@@ -483,10 +483,10 @@ namespace ObraDex.Phases
                     player.Xpos += entry.Speed;
 
                     // CenterReached makes the stop happen only once. After the stop ends, the tank
-                    // is already past crewFinishX and keeps driving to the exit.
-                    if (!entry.CenterReached && player.Xpos >= crewFinishX)
+                    // is already past stopX and keeps driving to the exit.
+                    if (!entry.CenterReached && player.Xpos >= stopX)
                     {
-                        player.Xpos         = crewFinishX;
+                        player.Xpos         = stopX;
                         entry.CenterReached = true;
                         entry.IsStopped     = true;
                         entry.StopTimer     = Admin.Ran.Current.Next(90, 181);
@@ -496,7 +496,7 @@ namespace ObraDex.Phases
                 }
 
                 // Trigger name overlay once player crosses 35% of screen width
-                if (!entry.NameTriggered && player.Xpos >= winnersFinishX)
+                if (!entry.NameTriggered && player.Xpos >= nameTriggerX)
                 {
                     // Names trigger at 35% width, before the 50% stop, so the name is already
                     // fading in when the tank halts.
@@ -624,7 +624,7 @@ namespace ObraDex.Phases
             {
                 Text = text,
                 Pos = pos,
-                TailOffsetX = Admin.Ran.Current.Next(-14f, CommentFadeOutFrames),
+                TailOffsetX = Admin.Ran.Current.Next(-14f, 14f),
                 Alpha = 0f,
                 Life = life,
                 TotalLife = life,
