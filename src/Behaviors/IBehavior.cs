@@ -18,7 +18,7 @@ public interface IBehavior
     void OnComplete(Player self);
 
     /// <summary>
-    /// If true the player cannot be interrupted by ability drops while this behavior runs.
+    /// If true the player cannot be interrupted by a hit while this behavior runs.
     /// Defaults to false.
     /// </summary>
     bool IsUninterruptable => false;
